@@ -1,0 +1,177 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Linq;
+
+using Fennelor.Desktop.Ui;
+
+namespace Fennelor.Desktop.Views;
+
+/// <summary>
+/// Settings, with a left-hand page list. General holds the preferences that run on this PC; Account
+/// holds who is signed in and which Organisation this folder is connected to; Storage holds what the
+/// device is using and the on-demand switch; About holds the version and the update control.
+/// </summary>
+public partial class SettingsWindow : Window
+{
+    private readonly AppController _app;
+    private bool _loading = true;
+
+    public SettingsWindow(AppController app)
+    {
+        _app = app;
+        InitializeComponent();
+        WindowStyling.Apply(this);
+
+        Loaded += async (_, _) => await LoadAsync();
+    }
+
+    public void ShowPage(string page)
+    {
+        (page switch
+        {
+            "Account" => NavAccount,
+            "Storage" => NavStorage,
+            "About" => NavAbout,
+            _ => NavGeneral,
+        }).IsChecked = true;
+    }
+
+    private void OnNav(object sender, RoutedEventArgs e)
+    {
+        if (sender is not RadioButton { Tag: string page } || PageGeneral is null) return;
+
+        PageGeneral.Visibility = page == "General" ? Visibility.Visible : Visibility.Collapsed;
+        PageAccount.Visibility = page == "Account" ? Visibility.Visible : Visibility.Collapsed;
+        PageStorage.Visibility = page == "Storage" ? Visibility.Visible : Visibility.Collapsed;
+        PageAbout.Visibility = page == "About" ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    internal bool DemoMode { get; init; }
+
+    // For screenshots and previews.
+    private void FillDemo()
+    {
+        NameText.Text = "Alex Morgan";
+        EmailText.Text = "alex@harbourstudio.example";
+        Initials.Text = "AM";
+        OrgList.ItemsSource = new[]
+        {
+            new { Name = "Personal", Hand = "Personal", Kind = "Personal" },
+            new { Name = "Harbour Studio", Hand = "Harbour Studio", Kind = "Business" },
+        };
+
+        CloudText.Text = "428 GB";
+        CloudMeter.Value = 41.8;
+        CloudPlan.Text = "of 1 TB on your plan";
+
+        ShowLocal((LocalBytes: 1_288_490_188, KeptBytes: 312_000_000, Files: 1840));
+    }
+
+    private void ShowLocal((long LocalBytes, long KeptBytes, int Files) local)
+    {
+        long limit = _app.Host.Options.CacheLimitBytes;
+
+        LocalText.Text = Format.Bytes(local.LocalBytes);
+        LocalMeter.Value = limit > 0 ? Math.Min(100.0, local.LocalBytes * 100.0 / limit) : 0;
+        LocalDetail.Text = local.KeptBytes > 0
+            ? $"{Format.Bytes(local.KeptBytes)} kept on this device · {local.Files} files in Fennelor"
+            : $"{local.Files} files in Fennelor, downloaded as you open them";
+    }
+
+    private static string Initialise(string name)
+    {
+        string[] parts = name.Split(new[] { ' ', '@', '.' }, StringSplitOptions.RemoveEmptyEntries);
+        return string.Concat(parts.Take(2).Select(p => char.ToUpperInvariant(p[0])));
+    }
+
+    private void OnStartupChanged(object sender, RoutedEventArgs e)
+    {
+        if (_loading) return;
+        Startup.Set(StartupSwitch.IsChecked == true);
+    }
+
+    private void OnNotifyChanged(object sender, RoutedEventArgs e)
+    {
+        if (_loading) return;
+        _app.Host.SaveNotifications(NotifySwitch.IsChecked == true);
+    }
+
+    private void OnOpenFolder(object sender, RoutedEventArgs e) => _app.OpenFolder();
+
+    private async void OnSignOut(object sender, RoutedEventArgs e)
+    {
+        if (System.Windows.MessageBox.Show(this,
+                "Sign out of Fennelor on this PC?\n\nSyncing stops and Fennelor leaves File Explorer. Files already downloaded stay on this PC.",
+                "Sign out", MessageBoxButton.OKCancel, MessageBoxImage.None) != MessageBoxResult.OK) return;
+        Close();
+        await _app.SignOutAsync();
+    }
+
+    private void SaveStorage()
+    {
+        if (_loading) return;
+        int? days = FreeUnusedSwitch.IsChecked == true
+            ? int.TryParse(DaysBox.Text, out int d) ? Math.Clamp(d, 1, 365) : 30
+            : null;
+        _app.Host.SaveStorageSettings((long)LimitSlider.Value, days);
+    }
+
+    private void OnLimitChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        if (LimitText is null) return;
+        LimitText.Text = $"{e.NewValue:0} GB";
+        SaveStorage();
+    }
+
+    private void OnFreeUnusedChanged(object sender, RoutedEventArgs e)
+    {
+        if (DaysRow is null) return;
+        DaysRow.IsEnabled = FreeUnusedSwitch.IsChecked == true;
+        SaveStorage();
+    }
+
+    private void OnDaysChanged(object sender, RoutedEventArgs e)
+    {
+        DaysBox.Text = (int.TryParse(DaysBox.Text, out int d) ? Math.Clamp(d, 1, 365) : 30)
+            .ToString(System.Globalization.CultureInfo.InvariantCulture);
+        SaveStorage();
+    }
+
+    private async void OnFreeNow(object sender, RoutedEventArgs e)
+    {
+        FreeNowButton.IsEnabled = false;
+        FreeNowText.Text = "Freeing up space…";
+
+        long freed = await _app.Host.FreeUpSpaceAsync();
+        FreeNowText.Text = freed > 0
+            ? $"Freed {Format.Bytes(freed)}. Your files are still in the folder."
+            : "Nothing to free: everything downloaded is kept on this device or in use.";
+
+        ShowLocal(await Task.Run(_app.Host.LocalUsage));
+        FreeNowButton.IsEnabled = true;
+    }
+
+    private async void OnCheckUpdates(object sender, RoutedEventArgs e)
+    {
+        CheckButton.IsEnabled = false;
+        UpdateText.Text = "Checking…";
+        UpdateText.Text = await _app.Updater.CheckAsync();
+
+        if (_app.Updater.ReadyVersion is { } ready) ShowUpdateReady(ready);
+
+        CheckButton.IsEnabled = true;
+    }
+
+    private void ShowUpdateReady(string version)
+    {
+        UpdateText.Text = $"Version {version} is ready. Restart Fennelor to finish updating.";
+        RestartButton.Visibility = Visibility.Visible;
+    }
+
+    private void OnRestartToUpdate(object sender, RoutedEventArgs e) => _app.RestartToUpdate();
+
+    private void OnOpenLog(object sender, RoutedEventArgs e) => AppController.Open(AppPaths.Log);
+
+    private void OnClose(object sender, RoutedEventArgs e) => Close();
+}
