@@ -12,6 +12,7 @@ using System.Windows;
 using Fennelor.Desktop.Tray;
 using Fennelor.Desktop.Views;
 using Fennelor.Sync.Engine;
+using ActivityKind = Fennelor.Sync.Engine.ActivityKind;
 
 namespace Fennelor.Desktop;
 
@@ -137,7 +138,7 @@ public sealed class AppController : IDisposable
         var tip = s.Phase switch
         {
             SyncPhase.Idle => "Fennelor: up to date",
-            SyncPhase.Active => "Fennelor: " + (s.Activity ?? "syncing"),
+            SyncPhase.Syncing => "Fennelor: " + (s.Activity ?? "syncing"),
             SyncPhase.Paused => "Fennelor: paused",
             SyncPhase.Offline => "Fennelor: offline, retrying",
             SyncPhase.SignedOut => "Fennelor: signed out",
@@ -152,8 +153,8 @@ public sealed class AppController : IDisposable
         // The activity list is refreshed either way; the notification setting only gates balloons,
         // and only conflicts and errors raise one.
         if (!Host.Notifications) return;
-        if (a.Kind == ActivityKind.Conflict) _tray.Notify("Both versions kept", $"{a.Name}: {a.Detail}");
-        else if (a.Kind == ActivityKind.Error) _tray.Notify("A file did not sync", $"{a.Name}: {a.Detail}", error: true);
+        if (a.Kind == ActivityKind.Conflicted) _tray.Notify("Both versions kept", $"{a.Name}: {a.Detail}");
+        else if (a.Kind == ActivityKind.Failed) _tray.Notify("A file did not sync", $"{a.Name}: {a.Detail}", error: true);
     }
 
     /// <summary>

@@ -216,6 +216,22 @@ public sealed partial class SyncHost : IAsyncDisposable
         catch (IOException) { }
     }
 
+    /// <summary>Reads back what SaveActivity wrote, newest first; a missing or broken file leaves the list empty.</summary>
+    private void LoadActivity()
+    {
+        lock (_activity)
+        {
+            _activity.Clear();
+            try
+            {
+                if (ActivityFile is { } file && File.Exists(file)
+                    && JsonSerializer.Deserialize<List<SyncActivity>>(File.ReadAllText(file)) is { } saved)
+                    _activity.AddRange(saved.Take(ActivityKept));
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { }
+        }
+    }
+
     // Settings
 
     private void LoadSettings()

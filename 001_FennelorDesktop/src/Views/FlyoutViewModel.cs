@@ -69,6 +69,7 @@ public sealed partial class FlyoutViewModel : Observable
 
     private double? _progress;
     public double Progress => _progress.GetValueOrDefault() * 100;
+    public bool ShowProgress => _progress is not null;
 
     private bool _paused;
     public bool IsPaused

@@ -47,6 +47,54 @@ public partial class SettingsWindow : Window
         PageAbout.Visibility = page == "About" ? Visibility.Visible : Visibility.Collapsed;
     }
 
+    private async Task LoadAsync()
+    {
+        VersionText.Text = $"Version {_app.Host.Version}";
+        AboutVersion.Text = $"Fennelor {_app.Host.Version}";
+        StartupSwitch.IsChecked = Startup.IsEnabled;
+        NotifySwitch.IsChecked = _app.Host.Notifications;
+        FolderText.Text = _app.Host.RootPath;
+
+        var options = _app.Host.Options;
+        LimitSlider.Value = options.CacheLimitBytes >> 30;
+        LimitText.Text = $"{LimitSlider.Value:0} GB";
+        FreeUnusedSwitch.IsChecked = options.FreeUnusedAfter is not null;
+        DaysBox.Text = ((int)(options.FreeUnusedAfter?.TotalDays ?? 30)).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        DaysRow.IsEnabled = FreeUnusedSwitch.IsChecked == true;
+
+        if (_app.Updater.ReadyVersion is { } ready) ShowUpdateReady(ready);
+
+        if (DemoMode) FillDemo();
+        else
+        {
+            if (_app.Host.User is { } user)
+            {
+                NameText.Text = user.Name;
+                EmailText.Text = user.Email;
+                Initials.Text = Initialise(string.IsNullOrWhiteSpace(user.Name) ? user.Email : user.Name);
+            }
+            DeviceText.Text = $"This PC: {Environment.MachineName}";
+
+            // Signed out or offline, the figures stay empty rather than failing the window.
+            try { ShowLocal(await Task.Run(_app.Host.LocalUsage)); }
+            catch (Exception) { }
+            try
+            {
+                List<OrgSummary> orgs = await _app.Host.OrganisationsAsync();
+                OrgList.ItemsSource = orgs.Select(o => new { o.Name, Hand = o.LocalName, o.Kind }).ToList();
+
+                long used = orgs.Sum(o => o.Usage?.PermanentBytes ?? 0);
+                long quota = orgs.Sum(o => o.Usage?.PermanentQuotaBytes ?? 0);
+                CloudText.Text = Format.Bytes(used);
+                CloudMeter.Value = quota > 0 ? Math.Min(100.0, used * 100.0 / quota) : 0;
+                CloudPlan.Text = quota > 0 ? $"of {Format.Bytes(quota)} on your plan" : "";
+            }
+            catch (Exception) { }
+        }
+
+        _loading = false;
+    }
+
     internal bool DemoMode { get; init; }
 
     // For screenshots and previews.

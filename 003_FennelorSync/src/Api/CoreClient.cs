@@ -79,13 +79,13 @@ public sealed class CoreClient
     }
 
     public Task<RemoteItem> UploadAsync(string org, string? parentId, string name, Stream content,
-        IProgress<double>? progress = null, CancellationToken ct = default) =>
+        Action<double>? progress = null, CancellationToken ct = default) =>
         SendAsync<RemoteItem>(HttpMethod.Post, $"api/organizations/{E(org)}/files?parentId={E(parentId ?? "")}&name={E(name)}",
             new ProgressContent(content, progress), ct);
 
     /// <summary>A new version of a file; a CoreApiException with 409 when the server has a newer one than baseVersion.</summary>
     public Task<RemoteItem> UploadVersionAsync(string org, string id, long baseVersion, Stream content,
-        IProgress<double>? progress = null, CancellationToken ct = default) =>
+        Action<double>? progress = null, CancellationToken ct = default) =>
         SendAsync<RemoteItem>(HttpMethod.Put, $"api/organizations/{E(org)}/items/{E(id)}/content?baseVersion={baseVersion}",
             new ProgressContent(content, progress), ct);
 
@@ -137,7 +137,7 @@ public sealed class CoreClient
     }
 
     /// <summary>A stream sent from its start on every try, reporting how much of it has gone.</summary>
-    private sealed class ProgressContent(Stream source, IProgress<double>? progress) : HttpContent
+    private sealed class ProgressContent(Stream source, Action<double>? progress) : HttpContent
     {
         protected override async Task SerializeToStreamAsync(Stream target, TransportContext? context, CancellationToken ct)
         {
@@ -149,7 +149,7 @@ public sealed class CoreClient
             {
                 await target.WriteAsync(buffer.AsMemory(0, read), ct);
                 done += read;
-                progress?.Report((double)done / source.Length);
+                progress?.Invoke((double)done / source.Length);
             }
         }
 

@@ -82,6 +82,9 @@ public sealed class SyncState : IDisposable
             ("$folder", item.IsFolder), ("$size", item.Size), ("$version", item.Version),
             ("$modified", item.ModifiedAt?.ToString("O")), ("$path", item.RelativePath), ("$opened", item.OpenedAt?.ToString("O")));
 
+    public void Opened(string org, string id, DateTimeOffset at) =>
+        Execute("UPDATE items SET opened_at = $at WHERE org = $org AND id = $id", ("$org", org), ("$id", id), ("$at", at.ToString("O")));
+
     /// <summary>Moves the rows under a folder along with it.</summary>
     public void MoveChildren(string org, string fromPath, string toPath) =>
         Execute("""
