@@ -8,4 +8,4 @@ public sealed record OrgSummary(
     string Name,
     string LocalName,
     string Kind,
-    StorageUsage Usage);
+    StorageUsage? Usage);
