@@ -98,12 +98,14 @@ public sealed class EngineTests : IAsyncLifetime
 
         await _engine.StartAsync();
 
-        Assert.Equal(SyncPhase.Loading, _statuses[0].Phase);
+        SyncStatus[] seen;
+        lock (_statuses) seen = [.. _statuses];
+        Assert.Equal(SyncPhase.Loading, seen[0].Phase);
         Assert.All(await _api.ListOrganizationsAsync(), o => Assert.True(Directory.Exists(Local(o.Name))));
         Assert.Equal(new LocalStatus(true, false, true, true, false, PinState.Unspecified, 5), _tree.Status(P("Docs", "a.txt")));
         var uploaded = (await ServerItemsAsync()).Single(i => i.Name == "offline.txt");
         Assert.Equal("made while not running", await ServerTextAsync(uploaded));
-        Assert.Contains(_statuses, s => s is { Phase: SyncPhase.Syncing, Activity: "Uploading offline.txt", Progress: 1 });
+        Assert.Contains(seen, s => s is { Phase: SyncPhase.Syncing, Activity: "Uploading offline.txt", Progress: 1 });
         Assert.Equal(SyncPhase.Idle, _engine.Status.Phase);
     }
 
@@ -189,6 +191,21 @@ public sealed class EngineTests : IAsyncLifetime
         Assert.Equal("theirs", await OpenAsync(P("n.txt")));
         Assert.Equal("mine", await File.ReadAllTextAsync(Local(copy)));
         Assert.Equal("mine", await ServerTextAsync((await ServerItemsAsync()).Single(i => i.Name == Path.GetFileName(copy))));
+    }
+
+    [Fact]
+    public async Task ANewServerFile_WhereThisPCMadeOneOfTheSameName_KeepsBoth()
+    {
+        await _engine.StartAsync();
+        _engine.Paused = true;
+        await File.WriteAllTextAsync(Local(P("same.txt")), "made here");
+        await PutAsync("same.txt", "made there");
+        var conflicted = Expect(ActivityKind.Conflicted, "same.txt");
+        var copyUploaded = Expect(ActivityKind.Uploaded, n => n.StartsWith("same (conflicted copy"));
+        _engine.Paused = false;
+        await conflicted;
+        Assert.Equal("made here", await File.ReadAllTextAsync(Local((await copyUploaded).RelativePath)));
+        Assert.Equal("made there", await OpenAsync(P("same.txt")));
     }
 
     [Fact]

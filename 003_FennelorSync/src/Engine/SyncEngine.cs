@@ -119,8 +119,11 @@ public sealed class SyncEngine : IAsyncDisposable
     private async Task PullAsync(OrgRoot org)
     {
         var changes = await _api.ChangesAsync(org.Id, org.Cursor, _stop.Token);
-        if (changes.Items.Count > 0) Report(SyncPhase.Syncing, $"Updating {org.LocalName}");
-        var waiting = changes.Items.Where(remote => !Apply(org, remote)).ToList();
+        // What this PC has already, this PC's own changes among them, needs nothing.
+        var waiting = changes.Items.Where(remote => _state.GetItem(org.Id, remote.Id) is not { } known ? !remote.Deleted
+            : remote.Deleted || (known.Version, known.ParentId, known.Name) != (remote.Version, remote.ParentId, remote.Name)).ToList();
+        if (waiting.Count > 0) Report(SyncPhase.Syncing, $"Updating {org.LocalName}");
+        waiting.RemoveAll(remote => Apply(org, remote));
         // An item listed before the folder it is in (the folder changed later) waits for that folder.
         while (waiting.Count > 0 && waiting.RemoveAll(remote => Apply(org, remote)) > 0) { }
         if (changes.Cursor != org.Cursor) _state.SaveOrg(org with { Cursor = changes.Cursor });
@@ -146,8 +149,15 @@ public sealed class SyncEngine : IAsyncDisposable
             var item = ToItem(org.Id, remote, path, known?.OpenedAt);
             if (known is null)
             {
-                if (remote.IsFolder) _tree.CreateFolder(path, item);
-                else _tree.CreateFilePlaceholder(path, item);
+                var here = _tree.Status(path);
+                // A folder made here under the same name becomes this one; a file made here is kept beside it.
+                if (remote.IsFolder && here is { Exists: true, IsFolder: true }) _tree.MarkInSync(path, item);
+                else
+                {
+                    if (here is { Exists: true, IsPlaceholder: false }) KeepBoth(path);
+                    if (remote.IsFolder) _tree.CreateFolder(path, item);
+                    else _tree.CreateFilePlaceholder(path, item);
+                }
                 _state.Put(item);
                 Emit(ActivityKind.Added, path);
                 return true;
