@@ -46,9 +46,11 @@ public sealed class FolderTree : ILocalTree
         {
             if (entry is null) _entries.Remove(relativePath);
             else _entries[relativePath] = entry;
-            File.WriteAllText(_stateFile, JsonSerializer.Serialize(_entries));
+            Persist();
         }
     }
+
+    private void Persist() => File.WriteAllText(_stateFile, JsonSerializer.Serialize(_entries));
 
     private Entry? EntryOf(string relativePath)
     {
@@ -120,8 +122,8 @@ public sealed class FolderTree : ILocalTree
                 _entries.Remove(key, out var e);
                 _entries[to + key[from.Length..]] = e!;
             }
+            Persist();
         }
-        Save(to, EntryOf(to));
     }
 
     public void Delete(string relativePath)
