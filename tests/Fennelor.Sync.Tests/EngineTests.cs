@@ -70,6 +70,15 @@ public sealed class EngineTests : IAsyncLifetime
         return await File.ReadAllTextAsync(Local(path));
     }
 
+    /// <summary>Writes a file here, as a program would, and waits for the engine to upload it.</summary>
+    private async Task WriteAndUploadAsync(string path, string text)
+    {
+        await File.WriteAllTextAsync(Local(path), text);
+        var uploaded = Expect(ActivityKind.Uploaded, Path.GetFileName(path));
+        _engine.OnLocalChanged(path);
+        await uploaded;
+    }
+
     /// <summary>The next activity that matches; ask before causing it.</summary>
     private Task<SyncActivity> Expect(ActivityKind kind, Func<string, bool> name)
     {
@@ -140,16 +149,10 @@ public sealed class EngineTests : IAsyncLifetime
     public async Task LocalFiles_Upload_AndLocalRenamesAndDeletions_FollowOnTheServer()
     {
         await _engine.StartAsync();
-        await File.WriteAllTextAsync(Local(P("d.txt")), "draft");
-        var uploaded = Expect(ActivityKind.Uploaded, "d.txt");
-        _engine.OnLocalChanged(P("d.txt"));
-        await uploaded;
+        await WriteAndUploadAsync(P("d.txt"), "draft");
         Assert.True(_tree.Status(P("d.txt")).InSync);
 
-        await File.WriteAllTextAsync(Local(P("d.txt")), "final");
-        uploaded = Expect(ActivityKind.Uploaded, "d.txt");
-        _engine.OnLocalChanged(P("d.txt"));
-        await uploaded;
+        await WriteAndUploadAsync(P("d.txt"), "final");
         var remote = (await ServerItemsAsync()).Single(i => i.Name == "d.txt");
         Assert.Equal((2, "final"), (remote.Version, await ServerTextAsync(remote)));
 
@@ -173,10 +176,7 @@ public sealed class EngineTests : IAsyncLifetime
     public async Task AFileChangedHereAndOnTheServer_KeepsBothVersions()
     {
         await _engine.StartAsync();
-        await File.WriteAllTextAsync(Local(P("n.txt")), "base");
-        var uploaded = Expect(ActivityKind.Uploaded, "n.txt");
-        _engine.OnLocalChanged(P("n.txt"));
-        await uploaded;
+        await WriteAndUploadAsync(P("n.txt"), "base");
 
         _engine.Paused = true;
         await _api.UploadVersionAsync(_org, _state.ItemAt(P("n.txt"))!.Id, 1, Bytes("theirs"));
