@@ -87,6 +87,8 @@ public sealed partial class SyncHost : IAsyncDisposable
 
     public async Task StartAsync()
     {
+        // A session that ended (a refused renewal) leaves its tree, state and engine: let them go first.
+        if (_state is not null) await StopAsync();
         _accountId = await AccountIdAsync();
         var accountDir = Path.Combine(AppPaths.Data, _accountId);
         Directory.CreateDirectory(accountDir);

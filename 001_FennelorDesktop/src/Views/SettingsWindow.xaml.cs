@@ -61,6 +61,8 @@ public partial class SettingsWindow : Window
         FreeUnusedSwitch.IsChecked = options.FreeUnusedAfter is not null;
         DaysBox.Text = ((int)(options.FreeUnusedAfter?.TotalDays ?? 30)).ToString(System.Globalization.CultureInfo.InvariantCulture);
         DaysRow.IsEnabled = FreeUnusedSwitch.IsChecked == true;
+        // The local values are in place: what the user changes from here on is saved.
+        _loading = false;
 
         if (_app.Updater.ReadyVersion is { } ready) ShowUpdateReady(ready);
 
@@ -91,8 +93,6 @@ public partial class SettingsWindow : Window
             }
             catch (Exception) { }
         }
-
-        _loading = false;
     }
 
     internal bool DemoMode { get; init; }
