@@ -1,7 +1,8 @@
 /*
  * The sync engine as SyncHost and CloudFilesTree join it, run against the Core stand-in (a server
  * of its own per test) and FolderTree, the stand-in for a Cloud Files sync root. Tests wait on the
- * engine's own events; the engine polls every 100 ms here.
+ * engine's own events; the engine polls every 100 ms here. StartAsync returns once the folders are
+ * there, so the tests that need the first pass wait for its Idle.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -79,6 +80,14 @@ public sealed class EngineTests : IAsyncLifetime
         await uploaded;
     }
 
+    /// <summary>Starts the engine and waits for its first pass, which runs in the background.</summary>
+    private async Task StartedAsync()
+    {
+        var idle = Until(s => s.Phase == SyncPhase.Idle);
+        await _engine.StartAsync();
+        await idle;
+    }
+
     /// <summary>The next activity that matches; ask before causing it.</summary>
     private Task<SyncActivity> Expect(ActivityKind kind, Func<string, bool> name)
     {
@@ -105,12 +114,14 @@ public sealed class EngineTests : IAsyncLifetime
         Directory.CreateDirectory(Local(P()));
         await File.WriteAllTextAsync(Local(P("offline.txt")), "made while not running");
 
+        var firstPass = Until(s => s.Phase == SyncPhase.Idle);
         await _engine.StartAsync();
+        Assert.All(await _api.ListOrganizationsAsync(), o => Assert.True(Directory.Exists(Local(o.Name))));
+        await firstPass;
 
         SyncStatus[] seen;
         lock (_statuses) seen = [.. _statuses];
         Assert.Equal(SyncPhase.Loading, seen[0].Phase);
-        Assert.All(await _api.ListOrganizationsAsync(), o => Assert.True(Directory.Exists(Local(o.Name))));
         Assert.Equal(new LocalStatus(true, false, true, true, false, PinState.Unspecified, 5), _tree.Status(P("Docs", "a.txt")));
         var uploaded = (await ServerItemsAsync()).Single(i => i.Name == "offline.txt");
         Assert.Equal("made while not running", await ServerTextAsync(uploaded));
@@ -121,7 +132,7 @@ public sealed class EngineTests : IAsyncLifetime
     [Fact]
     public async Task ServerChanges_RenamesMovesAndDeletions_FollowOnThisPC()
     {
-        await _engine.StartAsync();
+        await StartedAsync();
         var added = Expect(ActivityKind.Added, "b.txt");
         var item = await PutAsync("b.txt", "one");
         await added;
@@ -148,7 +159,7 @@ public sealed class EngineTests : IAsyncLifetime
     [Fact]
     public async Task LocalFiles_Upload_AndLocalRenamesAndDeletions_FollowOnTheServer()
     {
-        await _engine.StartAsync();
+        await StartedAsync();
         await WriteAndUploadAsync(P("d.txt"), "draft");
         Assert.True(_tree.Status(P("d.txt")).InSync);
 
@@ -175,7 +186,7 @@ public sealed class EngineTests : IAsyncLifetime
     [Fact]
     public async Task AFileChangedHereAndOnTheServer_KeepsBothVersions()
     {
-        await _engine.StartAsync();
+        await StartedAsync();
         await WriteAndUploadAsync(P("n.txt"), "base");
 
         _engine.Paused = true;
@@ -196,7 +207,7 @@ public sealed class EngineTests : IAsyncLifetime
     [Fact]
     public async Task ANewServerFile_WhereThisPCMadeOneOfTheSameName_KeepsBoth()
     {
-        await _engine.StartAsync();
+        await StartedAsync();
         _engine.Paused = true;
         await File.WriteAllTextAsync(Local(P("same.txt")), "made here");
         await PutAsync("same.txt", "made there");
@@ -204,8 +215,16 @@ public sealed class EngineTests : IAsyncLifetime
         var copyUploaded = Expect(ActivityKind.Uploaded, n => n.StartsWith("same (conflicted copy"));
         _engine.Paused = false;
         await conflicted;
-        Assert.Equal("made here", await File.ReadAllTextAsync(Local((await copyUploaded).RelativePath)));
+        var copy = (await copyUploaded).RelativePath;
+        // CloudFilesTree's watcher reports the engine's own rename of a file that is no placeholder.
+        await _engine.OnLocalRenamedAsync(P("same.txt"), copy);
+        await WriteAndUploadAsync(P("after.txt"), "queued behind that rename");
+
+        Assert.Equal("made here", await File.ReadAllTextAsync(Local(copy)));
         Assert.Equal("made there", await OpenAsync(P("same.txt")));
+        var items = (await ServerItemsAsync()).Where(i => !i.Deleted).ToList();
+        Assert.Equal("made there", await ServerTextAsync(items.Single(i => i.Name == "same.txt")));
+        Assert.Equal("made here", await ServerTextAsync(items.Single(i => i.Name == Path.GetFileName(copy))));
     }
 
     [Fact]
@@ -213,7 +232,7 @@ public sealed class EngineTests : IAsyncLifetime
     {
         var data = RandomNumberGenerator.GetBytes(10_000);
         await _api.UploadAsync(_org, null, "big.bin", new MemoryStream(data));
-        await _engine.StartAsync();
+        await StartedAsync();
         var item = _state.ItemAt(P("big.bin"))!;
 
         var pieces = new List<(long Offset, byte[] Data)>();
@@ -256,7 +275,7 @@ public sealed class EngineTests : IAsyncLifetime
     public async Task Pinning_DownloadsTheFile_AndUnpinningFreesIt()
     {
         await PutAsync("p.txt", "keep me");
-        await _engine.StartAsync();
+        await StartedAsync();
         _tree.SetPin(P("p.txt"), PinState.Pinned);
         await _engine.OnPinChangedAsync(P("p.txt"));
         Assert.Equal("keep me", await File.ReadAllTextAsync(Local(P("p.txt"))));
@@ -270,7 +289,7 @@ public sealed class EngineTests : IAsyncLifetime
     {
         foreach (var (name, size) in new[] { ("x1", 1000), ("x2", 2000), ("x3", 3000) })
             await PutAsync(name, new string('x', size));
-        await _engine.StartAsync();
+        await StartedAsync();
         foreach (var name in new[] { "x1", "x2", "x3" }) await OpenAsync(P(name));
         _tree.SetPin(P("x3"), PinState.Pinned);
         Assert.Equal((6000L, 3000L, 3), _engine.LocalUsage());
@@ -292,7 +311,7 @@ public sealed class EngineTests : IAsyncLifetime
     [Fact]
     public async Task Pause_HoldsUploads_Offline_IsRetried_AndAnEndedSession_SignsOut()
     {
-        await _engine.StartAsync();
+        await StartedAsync();
         _engine.Paused = true;
         await File.WriteAllTextAsync(Local(P("q.txt")), "later");
         _engine.OnLocalChanged(P("q.txt"));
@@ -317,7 +336,7 @@ public sealed class EngineTests : IAsyncLifetime
     [Fact]
     public async Task OneItemsFailure_IsReportedWithItsReason_AndTheRestGoesOn()
     {
-        await _engine.StartAsync();
+        await StartedAsync();
         var failed = Expect(ActivityKind.Failed, _ => true);
         var added = Expect(ActivityKind.Added, "fine.txt");
         await PutAsync("bad\0name", "no such name here");

@@ -1,9 +1,10 @@
 /*
  * Keeps a local tree (ILocalTree: a Cloud Files sync root on Windows) and the Core service in step,
- * one top folder per organisation. StartAsync gives each organisation its folder, brings it up to
- * date from its change cursor and queues the local files that changed while it was not running;
- * then a background loop pulls changes now and then, works through the queue of local changes
- * (uploads, renames and moves, deletions) and applies the storage rules. Passes never overlap.
+ * one top folder per organisation. StartAsync gives each organisation its folder and returns; a
+ * background loop then pulls changes now and then, works through the queue of local changes
+ * (uploads, renames and moves, deletions) and applies the storage rules. Its first pass, and every
+ * tenth after it, also queues the local files that changed unseen (while not running, or past an
+ * overflowing watcher). Passes never overlap.
  * A network failure reports Offline and the pass is tried again; an ended session reports
  * SignedOut and stops the loop; any other failure is a Failed activity for that one item and the
  * rest goes on. A file changed here and on the server keeps both versions: the local copy is
@@ -26,6 +27,8 @@ public sealed class SyncEngine : IAsyncDisposable
     private readonly SemaphoreSlim _wake = new(0);
     private readonly CancellationTokenSource _stop = new();
     private readonly List<LocalChange> _queue = [];
+    /// <summary>Renames KeepBoth made here, which the local tree may report back as the user's.</summary>
+    private readonly HashSet<(string From, string To)> _ownRenames = [];
     private Task? _loop;
     private bool _paused;
 
@@ -74,21 +77,22 @@ public sealed class SyncEngine : IAsyncDisposable
             }
             _tree.EnsureRootFolder(root.LocalName);
         }
-        await PassAsync(scanLocal: true);
         _loop = Task.Run(LoopAsync);
     }
 
     private async Task LoopAsync()
     {
-        while (!_stop.IsCancellationRequested)
+        // A pass that did not go through is tried again as it was, local check and all.
+        for (var passes = 0; !_stop.IsCancellationRequested;)
         {
+            if (!_paused && await PassAsync(scanLocal: passes % 10 == 0)) passes++;
             try { await _wake.WaitAsync(_options.PollInterval, _stop.Token); }
             catch (OperationCanceledException) { return; }
-            if (!_paused) await PassAsync(scanLocal: false);
         }
     }
 
-    private async Task PassAsync(bool scanLocal)
+    /// <summary>One pass; false when it did not go through.</summary>
+    private async Task<bool> PassAsync(bool scanLocal)
     {
         await _pass.WaitAsync();
         try
@@ -98,6 +102,7 @@ public sealed class SyncEngine : IAsyncDisposable
             await DrainAsync();
             ApplyStorageRules();
             Report(_paused ? SyncPhase.Paused : SyncPhase.Idle);
+            return true;
         }
         catch (SignedOutException e)
         {
@@ -112,6 +117,7 @@ public sealed class SyncEngine : IAsyncDisposable
             Report(_paused ? SyncPhase.Paused : SyncPhase.Idle, error: e.Message);
         }
         finally { _pass.Release(); }
+        return false;
     }
 
     // ----------------------------------------------------------- server to this PC
@@ -189,8 +195,10 @@ public sealed class SyncEngine : IAsyncDisposable
     private void KeepBoth(string path)
     {
         var copy = $"{Path.GetFileNameWithoutExtension(path)} (conflicted copy {DateTime.Now:yyyy-MM-dd HHmmss}){Path.GetExtension(path)}";
+        var copyPath = Path.Combine(Path.GetDirectoryName(path)!, copy);
+        lock (_ownRenames) _ownRenames.Add((path, copyPath));
         _tree.RenameLocal(path, copy);
-        Enqueue(new LocalChange(ActivityKind.Uploaded, Path.Combine(Path.GetDirectoryName(path)!, copy)));
+        Enqueue(new LocalChange(ActivityKind.Uploaded, copyPath));
         Emit(ActivityKind.Conflicted, path, $"Your changes are kept in {copy}");
     }
 
@@ -223,6 +231,7 @@ public sealed class SyncEngine : IAsyncDisposable
 
     public ValueTask OnLocalRenamedAsync(string fromRelativePath, string toRelativePath)
     {
+        lock (_ownRenames) if (_ownRenames.Remove((fromRelativePath, toRelativePath))) return ValueTask.CompletedTask;
         Enqueue(new LocalChange(ActivityKind.Renamed, fromRelativePath, toRelativePath));
         return ValueTask.CompletedTask;
     }
