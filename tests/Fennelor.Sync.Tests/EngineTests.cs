@@ -184,6 +184,39 @@ public sealed class EngineTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AFolderMovedToAnotherOrganisation_IsUploadedThereWithItsFiles_AndDeletedHere()
+    {
+        await StartedAsync();
+        Directory.CreateDirectory(Local(P("Box")));
+        await WriteAndUploadAsync(P("Box", "m.txt"), "moving");
+        var other = (await _api.ListOrganizationsAsync()).Single(o => o.Id != _org);
+
+        var to = Path.Combine(other.Name, "Box");
+        _tree.Move(P("Box"), to);
+        var uploaded = Expect(ActivityKind.Uploaded, "m.txt");
+        var deleted = Expect(ActivityKind.Deleted, "Box");
+        await _engine.OnLocalRenamedAsync(P("Box"), to);
+        await uploaded;
+        await deleted;
+        var there = (await _api.ChangesAsync(other.Id, null)).Items;
+        var file = there.Single(i => i.Name == "m.txt");
+        Assert.Equal("Box", there.Single(i => i.Id == file.ParentId).Name);
+        using (var data = await _api.DownloadAsync(other.Id, file.Id, 0, file.Size))
+            Assert.Equal("moving", await new StreamReader(data).ReadToEndAsync());
+        Assert.True((await ServerItemsAsync()).Single(i => i.Name == "Box").Deleted);
+    }
+
+    [Fact]
+    public async Task AnOrganisationNoLongerReached_HoldsUpNoneOfTheOthers()
+    {
+        // Left since the last run: its feed is refused and its folder is gone.
+        _state.SaveOrg(new OrgRoot("o-left", "Left Ltd", null));
+        await StartedAsync();
+        await WriteAndUploadAsync(P("still.txt"), "syncs");
+        Assert.Equal("syncs", await ServerTextAsync((await ServerItemsAsync()).Single(i => i.Name == "still.txt")));
+    }
+
+    [Fact]
     public async Task AFileChangedHereAndOnTheServer_KeepsBothVersions()
     {
         await StartedAsync();
@@ -225,6 +258,25 @@ public sealed class EngineTests : IAsyncLifetime
         var items = (await ServerItemsAsync()).Where(i => !i.Deleted).ToList();
         Assert.Equal("made there", await ServerTextAsync(items.Single(i => i.Name == "same.txt")));
         Assert.Equal("made here", await ServerTextAsync(items.Single(i => i.Name == Path.GetFileName(copy))));
+    }
+
+    [Fact]
+    public async Task AFileChangedWhileSignedOut_IsKeptWhenSyncStartsAfresh()
+    {
+        await StartedAsync();
+        await WriteAndUploadAsync(P("w.txt"), "before");
+        // Signing out stops the engine and deletes its state; the folder stays.
+        await _engine.DisposeAsync();
+        _state.Dispose();
+        await File.WriteAllTextAsync(Local(P("w.txt")), "while signed out");
+
+        _state = new SyncState(Path.Combine(_dir, "state-again.db"));
+        _engine = new SyncEngine(_api, _state, _tree, _options, _ => { });
+        _tree.Connect(_engine);
+        var copyUploaded = Expect(ActivityKind.Uploaded, n => n.StartsWith("w (conflicted copy"));
+        await StartedAsync();
+        Assert.Equal("while signed out", await File.ReadAllTextAsync(Local((await copyUploaded).RelativePath)));
+        Assert.Equal("before", await OpenAsync(P("w.txt")));
     }
 
     [Fact]
@@ -282,6 +334,16 @@ public sealed class EngineTests : IAsyncLifetime
         _tree.SetPin(P("p.txt"), PinState.Unpinned);
         await _engine.OnPinChangedAsync(P("p.txt"));
         Assert.False(_tree.Status(P("p.txt")).Hydrated);
+
+        // Free up space on a folder frees its files, each by its own pin; the folder has nothing to free.
+        var folderAdded = Expect(ActivityKind.Added, "Kept");
+        await _api.CreateFolderAsync(_org, null, "Kept");
+        await folderAdded;
+        var failures = 0;
+        _engine.Activity += (_, a) => { if (a.Kind == ActivityKind.Failed) failures++; };
+        _tree.SetPin(P("Kept"), PinState.Unpinned);
+        await _engine.OnPinChangedAsync(P("Kept"));
+        Assert.Equal(0, failures);
     }
 
     [Fact]

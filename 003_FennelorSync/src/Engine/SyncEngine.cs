@@ -97,7 +97,12 @@ public sealed class SyncEngine : IAsyncDisposable
         await _pass.WaitAsync();
         try
         {
-            foreach (var org in _state.Orgs()) await PullAsync(org);
+            foreach (var org in _state.Orgs())
+            {
+                // An organisation this account no longer reaches holds up none of the others.
+                try { await PullAsync(org); }
+                catch (CoreApiException e) { _log($"Could not get the changes of {org.LocalName}: {e.Message}"); }
+            }
             if (scanLocal) QueueLocalChanges();
             await DrainAsync();
             ApplyStorageRules();
@@ -149,6 +154,9 @@ public sealed class SyncEngine : IAsyncDisposable
                 Emit(ActivityKind.Deleted, known.RelativePath);
                 return true;
             }
+            // A name that is no single file name here ("..", "a/b", or Windows' trailing dot) would land elsewhere.
+            if (remote.Name == "" || remote.Name.TrimEnd('.', ' ') != remote.Name || Path.GetFileName(remote.Name) != remote.Name)
+                throw new IOException($"\"{remote.Name}\" cannot be a file name on this PC.");
             var parent = remote.ParentId is null ? org.LocalName : _state.GetItem(org.Id, remote.ParentId)?.RelativePath;
             if (parent is null) return false;
             var path = Path.Combine(parent, remote.Name);
@@ -156,11 +164,12 @@ public sealed class SyncEngine : IAsyncDisposable
             if (known is null)
             {
                 var here = _tree.Status(path);
-                // A folder made here under the same name becomes this one; a file made here is kept beside it.
+                // A folder made here under the same name becomes this one; a file made or changed here
+                // (while signed out, say) is kept beside it.
                 if (remote.IsFolder && here is { Exists: true, IsFolder: true }) _tree.MarkInSync(path, item);
                 else
                 {
-                    if (here is { Exists: true, IsPlaceholder: false }) KeepBoth(path);
+                    if (here.Exists && !(here.IsPlaceholder && here.InSync)) KeepBoth(path);
                     if (remote.IsFolder) _tree.CreateFolder(path, item);
                     else _tree.CreateFilePlaceholder(path, item);
                 }
@@ -257,7 +266,7 @@ public sealed class SyncEngine : IAsyncDisposable
 
     private void QueueLocalChanges()
     {
-        foreach (var org in _state.Orgs())
+        foreach (var org in _state.Orgs().Where(o => Directory.Exists(Path.Combine(_tree.Root, o.LocalName))))
         {
             foreach (var full in Directory.EnumerateFileSystemEntries(Path.Combine(_tree.Root, org.LocalName), "*", SearchOption.AllDirectories))
             {
@@ -308,7 +317,8 @@ public sealed class SyncEngine : IAsyncDisposable
     {
         var known = _state.ItemAt(path);
         var local = _tree.Status(path);
-        if (OrgOf(path) is not { } org || !local.Exists || local.IsPlaceholder && local.InSync) return known;
+        // A placeholder this PC has no record of was moved here from another organisation: it is new here.
+        if (OrgOf(path) is not { } org || !local.Exists || known is not null && local.IsPlaceholder && local.InSync) return known;
         var parent = await ParentAsync(org, path);
         var name = Path.GetFileName(path);
         RemoteItem remote;
@@ -350,9 +360,13 @@ public sealed class SyncEngine : IAsyncDisposable
         var org = OrgOf(to);
         if (known is null || org is null || org.Id != known.Org)
         {
-            // Not on the server yet, or moved to another organisation: there it is a new item.
-            await DeleteAsync(from);
+            // Not on the server yet, or moved to another organisation: there it is a new item, with all
+            // that is in it, uploaded while the old one can still be downloaded.
             await UploadAsync(to);
+            if (Directory.Exists(Path.Combine(_tree.Root, to)))
+                foreach (var full in Directory.EnumerateFileSystemEntries(Path.Combine(_tree.Root, to), "*", SearchOption.AllDirectories))
+                    await UploadAsync(Path.GetRelativePath(_tree.Root, full));
+            await DeleteAsync(from);
             return;
         }
         var parent = await ParentAsync(org, to);
@@ -380,7 +394,7 @@ public sealed class SyncEngine : IAsyncDisposable
         try
         {
             if (local.Pin == PinState.Pinned && !local.Hydrated) await _tree.HydrateAsync(relativePath, _stop.Token);
-            else if (local.Pin == PinState.Unpinned && local.Hydrated) _tree.Dehydrate(relativePath);
+            else if (local.Pin == PinState.Unpinned && local.Hydrated && !local.IsFolder) _tree.Dehydrate(relativePath);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -462,10 +476,14 @@ public sealed class SyncEngine : IAsyncDisposable
     private static Item ToItem(string org, RemoteItem remote, string path, DateTimeOffset? openedAt) =>
         new(org, remote.Id, remote.ParentId, remote.Name, remote.IsFolder, remote.Size, remote.Version, remote.ModifiedAt, path, openedAt);
 
-    /// <summary>An organisation's folder name: its name made safe for a folder, numbered when another has it.</summary>
+    /// <summary>
+    /// An organisation's folder name: its name made safe for a folder (Windows drops a trailing dot or
+    /// space, and "." or ".." is no folder of its own), numbered when another has it.
+    /// </summary>
     private static string LocalName(string name, List<OrgRoot> taken)
     {
-        var clean = string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
+        var clean = string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim().TrimEnd('.', ' ');
+        if (clean.Length == 0) clean = "_";
         var local = clean;
         for (var n = 2; taken.Any(o => string.Equals(o.LocalName, local, StringComparison.OrdinalIgnoreCase)); n++)
             local = $"{clean} ({n})";
