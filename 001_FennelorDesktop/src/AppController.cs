@@ -102,6 +102,12 @@ public sealed class AppController : IDisposable
             _log.Write("Could not start syncing: " + e.Message);
             _tray.Show(TrayState.Attention, "Fennelor: could not start syncing");
             _flyoutVm.ShowStatus(new SyncStatus(SyncPhase.Offline, 0, null, e.Message), null);
+            // Offline at start (the network not up yet at login): tried again in a minute, as the status says.
+            if (e is System.Net.Http.HttpRequestException)
+                _ = Task.Delay(TimeSpan.FromMinutes(1), _stop.Token).ContinueWith(t =>
+                {
+                    if (!t.IsCanceled) _app.Dispatcher.BeginInvoke(async () => { if (Host.IsSignedIn && !Host.IsRunning) await RunAsync(); });
+                }, TaskScheduler.Default);
             return e;
         }
     }

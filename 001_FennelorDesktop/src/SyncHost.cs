@@ -159,6 +159,8 @@ public sealed partial class SyncHost : IAsyncDisposable
                 try { File.Delete(Path.Combine(AppPaths.Data, account, name)); } catch (IOException) { }
         }
         lock (_activity) _activity.Clear();
+        // Nothing is saved for this account any more, not even the empty activity list at quit.
+        _accountId = null;
         User = null;
         _log.Write("Signed out.");
     }

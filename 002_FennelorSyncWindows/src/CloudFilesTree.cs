@@ -449,6 +449,8 @@ public sealed class CloudFilesTree : ILocalTree, IDisposable
             {
                 fs.FileSize = new FileInfo(full).Length;
             }
+            // 0 leaves the attributes as they are: the pin ("Always keep on this device") among them.
+            fs.BasicInfo.FileAttributes = 0;
             CfUpdatePlaceholder(win32, ref fs, pinned.Pointer, (uint)identity.Length, null, 0,
                 CF_UPDATE_FLAGS.CF_UPDATE_FLAG_MARK_IN_SYNC, ref usn, nint.Zero).ThrowIfFailed();
         }

@@ -71,6 +71,8 @@ public static class SyncRootRegistrar
                 | StorageProviderInSyncPolicy.FileLastWriteTime
                 | StorageProviderInSyncPolicy.DirectoryLastWriteTime,
             HardlinkPolicy = StorageProviderHardlinkPolicy.None,
+            // Offers "Always keep on this device" and "Free up space", which the sync follows.
+            AllowPinning = true,
             ShowSiblingsAsGroup = false,
             RecycleBinUri = new Uri("https://cloud.example/studio/trash"),
             Context = CryptographicBuffer.ConvertStringToBinary(

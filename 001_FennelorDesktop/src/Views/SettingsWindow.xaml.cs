@@ -24,6 +24,8 @@ public partial class SettingsWindow : Window
         WindowStyling.Apply(this);
 
         Loaded += async (_, _) => await LoadAsync();
+        // The days box saves when it loses focus, which closing the window does not make it do.
+        Closing += (_, _) => SaveStorage();
     }
 
     public void ShowPage(string page)

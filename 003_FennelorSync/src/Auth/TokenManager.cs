@@ -47,8 +47,9 @@ public sealed class TokenManager : IDisposable
             // Another caller may have renewed it while this one waited.
             if (_tokens is null) throw new SignedOutException();
             if (!ReferenceEquals(_tokens, tokens)) return _tokens.AccessToken;
+            // Not cancelled once sent: the server uses the refresh token up, and only its answer holds the next one.
             var renewed = await ExchangeAsync(_http, _core,
-                [new("grant_type", "refresh_token"), new("refresh_token", tokens.RefreshToken), new("client_id", ClientId)], ct);
+                [new("grant_type", "refresh_token"), new("refresh_token", tokens.RefreshToken), new("client_id", ClientId)], CancellationToken.None);
             if (renewed is null)
             {
                 SignOut();
