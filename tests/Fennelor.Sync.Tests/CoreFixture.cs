@@ -35,14 +35,14 @@ public sealed class CoreFixture : IAsyncLifetime
         return (tokens, new CoreClient(Core, tokens));
     }
 
-    public Task<TokenSet> SignInTokensAsync(Func<Uri, Uri>? tamper = null) => SignInTokensAsync(Core, tamper);
+    public Task<TokenSet> SignInTokensAsync() => SignInTokensAsync(Core);
 
-    /// <summary>Runs LoopbackSignIn; tamper may change the authorize address before the browser opens it.</summary>
-    public static async Task<TokenSet> SignInTokensAsync(Uri core, Func<Uri, Uri>? tamper = null)
+    /// <summary>Runs LoopbackSignIn, with a browser that opens the authorize address.</summary>
+    public static async Task<TokenSet> SignInTokensAsync(Uri core)
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         return await LoopbackSignIn.RunAsync(core, uri =>
-            _ = Browser.GetStringAsync(tamper?.Invoke(uri) ?? uri)
+            _ = Browser.GetStringAsync(uri)
                 .ContinueWith(t => { if (t.IsFaulted) cts.Cancel(); }, TaskScheduler.Default), null, cts.Token);
     }
 }

@@ -110,7 +110,13 @@ public sealed class SyncLibraryTests(CoreFixture core)
     public async Task SignIn_IsRefused_WhenTheAnswerDoesNotMatch(string parameter)
     {
         Uri Tamper(Uri uri) => new(Regex.Replace(uri.AbsoluteUri, $"(?<=[?&]{parameter}=)[^&]*", "tampered"));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => core.SignInTokensAsync(Tamper));
+        using var browser = new HttpClient();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        Task<string>? page = null;
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            LoopbackSignIn.RunAsync(core.Core, uri => page = browser.GetStringAsync(Tamper(uri)), null, cts.Token));
+        // The browser is not told it went well when the server then refuses the code.
+        Assert.Contains("could not sign you in", await page!);
     }
 
     [Fact]

@@ -36,23 +36,28 @@ public static class LoopbackSignIn
         }
         var query = context.Request.QueryString;
         var ok = query["state"] == state && query["code"] is not null;
-        var page = Encoding.UTF8.GetBytes(ok
-            ? "<p>You're signed in to Fennelor. You can close this window.</p>"
-            : "<p>Fennelor could not sign you in. Close this window and try again.</p>");
-        context.Response.ContentType = "text/html; charset=utf-8";
-        await context.Response.OutputStream.WriteAsync(page, ct);
-        context.Response.Close();
-        if (!ok) throw new InvalidOperationException("The sign-in answer did not match this request" + (query["error"] is { } e ? $" ({e})." : "."));
-
+        // The browser hears how it went once the code is exchanged, not before.
+        TokenSet? tokens = null;
         var client = http ?? new HttpClient();
         try
         {
-            return await TokenManager.ExchangeAsync(client, core,
-                [new("grant_type", "authorization_code"), new("code", query["code"]!), new("redirect_uri", redirect),
-                 new("code_verifier", verifier), new("client_id", TokenManager.ClientId)], ct)
-                ?? throw new InvalidOperationException("Fennelor refused the sign-in. Try again.");
+            if (ok)
+                tokens = await TokenManager.ExchangeAsync(client, core,
+                    [new("grant_type", "authorization_code"), new("code", query["code"]!), new("redirect_uri", redirect),
+                     new("code_verifier", verifier), new("client_id", TokenManager.ClientId)], ct);
         }
-        finally { if (http is null) client.Dispose(); }
+        finally
+        {
+            if (http is null) client.Dispose();
+            var page = Encoding.UTF8.GetBytes(tokens is not null
+                ? "<p>You're signed in to Fennelor. You can close this window.</p>"
+                : "<p>Fennelor could not sign you in. Close this window and try again.</p>");
+            context.Response.ContentType = "text/html; charset=utf-8";
+            await context.Response.OutputStream.WriteAsync(page, ct);
+            context.Response.Close();
+        }
+        if (!ok) throw new InvalidOperationException("The sign-in answer did not match this request" + (query["error"] is { } e ? $" ({e})." : "."));
+        return tokens ?? throw new InvalidOperationException("Fennelor refused the sign-in. Try again.");
     }
 
     private static int FreePort()
