@@ -266,15 +266,23 @@ public sealed class SyncEngine : IAsyncDisposable
 
     private void QueueLocalChanges()
     {
-        foreach (var org in _state.Orgs().Where(o => Directory.Exists(Path.Combine(_tree.Root, o.LocalName))))
+        foreach (var org in _state.Orgs())
         {
-            foreach (var full in Directory.EnumerateFileSystemEntries(Path.Combine(_tree.Root, org.LocalName), "*", SearchOption.AllDirectories))
+            foreach (var path in EntriesUnder(org.LocalName))
             {
-                var path = Path.GetRelativePath(_tree.Root, full);
                 var local = _tree.Status(path);
                 if (!local.IsPlaceholder || !local.InSync) Enqueue(new LocalChange(ActivityKind.Uploaded, path));
             }
         }
+    }
+
+    /// <summary>Everything under a folder, as paths under the root; nothing when the folder is not there.</summary>
+    private IEnumerable<string> EntriesUnder(string folder)
+    {
+        var full = Path.Combine(_tree.Root, folder);
+        return Directory.Exists(full)
+            ? Directory.EnumerateFileSystemEntries(full, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(_tree.Root, f))
+            : [];
     }
 
     private async Task DrainAsync()
@@ -363,9 +371,7 @@ public sealed class SyncEngine : IAsyncDisposable
             // Not on the server yet, or moved to another organisation: there it is a new item, with all
             // that is in it, uploaded while the old one can still be downloaded.
             await UploadAsync(to);
-            if (Directory.Exists(Path.Combine(_tree.Root, to)))
-                foreach (var full in Directory.EnumerateFileSystemEntries(Path.Combine(_tree.Root, to), "*", SearchOption.AllDirectories))
-                    await UploadAsync(Path.GetRelativePath(_tree.Root, full));
+            foreach (var path in EntriesUnder(to)) await UploadAsync(path);
             await DeleteAsync(from);
             return;
         }
