@@ -67,7 +67,7 @@ internal static class Program
         {
             // Blocks until a later launch sets the event, then queues ShowMain on the UI thread;
             // IsBackground lets the process exit while this loop is still waiting.
-            while (showEvent.WaitOne() is true)
+            while (showEvent.WaitOne())
                 app.Dispatcher.BeginInvoke(controller.ShowMain);
         }) { IsBackground = true, Name = "single-instance" };
         thread.Start();

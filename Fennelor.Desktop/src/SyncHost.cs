@@ -16,7 +16,7 @@ namespace Fennelor.Desktop;
 /// Everything an account needs lives under one folder, root + tokens + state, so
 /// signing out is deleting it and nothing else.
 /// </summary>
-public sealed partial class SyncHost : IAsyncDisposable
+public sealed class SyncHost : IAsyncDisposable
 {
     public SyncHost(Logger log)
     {
@@ -186,7 +186,7 @@ public sealed partial class SyncHost : IAsyncDisposable
     }
 
     /// <summary>What is downloaded on this machine right now.</summary>
-    public (long ResidentBytes, long HydratedBytes, int ResidentFiles) LocalUsage()
+    public (long DownloadedBytes, long PinnedBytes, int Files) LocalUsage()
         => _engine?.LocalUsage() ?? (0, 0, 0);
 
     /// <summary>Turn every downloaded file back into a placeholder now, returning the bytes given back.</summary>

@@ -47,7 +47,7 @@ public sealed class ActivityRow
 }
 
 /// <summary>What the flyout's pieces bind to, kept apart from the window itself.</summary>
-public sealed partial class FlyoutViewModel : Observable
+public sealed class FlyoutViewModel : Observable
 {
     private static Brush B(string key) => (Brush)Application.Current.FindResource(key);
     private static Geometry G(string key) => (Geometry)Application.Current.FindResource(key);
@@ -58,14 +58,14 @@ public sealed partial class FlyoutViewModel : Observable
     private string _detail = "Connecting to Fennelor.";
     public string Detail { get => _detail; private set => Set(ref _detail, value); }
 
-    private Geometry _icon = G("Icon.Sync");
-    public Geometry StatusIcon { get => _icon; private set => Set(ref _icon, value); }
+    private Geometry _statusIcon = G("Icon.Sync");
+    public Geometry StatusIcon { get => _statusIcon; private set => Set(ref _statusIcon, value); }
 
-    private Brush _iconTint = B("Status.InfoTint");
-    public Brush StatusTint { get => _iconTint; private set => Set(ref _iconTint, value); }
+    private Brush _statusTint = B("Status.InfoTint");
+    public Brush StatusTint { get => _statusTint; private set => Set(ref _statusTint, value); }
 
-    private Brush _iconInk = B("Status.Info");
-    public Brush StatusInk { get => _iconInk; private set => Set(ref _iconInk, value); }
+    private Brush _statusInk = B("Status.Info");
+    public Brush StatusInk { get => _statusInk; private set => Set(ref _statusInk, value); }
 
     private double? _progress;
     public double Progress => _progress.GetValueOrDefault() * 100;
@@ -115,7 +115,7 @@ public sealed partial class FlyoutViewModel : Observable
         IsSignedOut = s.Phase == SyncPhase.SignedOut;
         _progress = s.Phase == SyncPhase.Syncing ? s.Progress : null;
         Raise(nameof(Progress));
-        Raise("ShowProgress");
+        Raise(nameof(ShowProgress));
 
         (Title, Detail, StatusIcon, StatusTint, StatusInk) = s.Phase switch
         {
@@ -152,13 +152,13 @@ public sealed partial class FlyoutViewModel : Observable
         Raise(nameof(NoActivity));
     }
 
-    public void ShowStorage(IReadOnlyList<OrgSummary> orgs, (long ResidentBytes, long HydratedBytes, int ResidentFiles) local)
+    public void ShowStorage(IReadOnlyList<OrgSummary> orgs, (long DownloadedBytes, long PinnedBytes, int Files) local)
     {
         var permanent = orgs.Sum(o => o.Usage?.PermanentBytes ?? 0);
         var quota = orgs.Sum(o => o.Usage?.PermanentQuotaBytes ?? 0);
         HasCloudUsage = quota > 0;
         CloudUsage = quota > 0 ? $"{Format.Bytes(permanent)} of {Format.Bytes(quota)}" : Format.Bytes(permanent);
         CloudPercent = quota > 0 ? Math.Min(100, permanent * 100.0 / quota) : 0;
-        LocalUsage = local.ResidentBytes > 0 ? $"{Format.Bytes(local.ResidentBytes)} on this PC" : "Nothing downloaded yet";
+        LocalUsage = local.DownloadedBytes > 0 ? $"{Format.Bytes(local.DownloadedBytes)} on this PC" : "Nothing downloaded yet";
     }
 }

@@ -75,7 +75,7 @@ public partial class SettingsWindow : Window
             {
                 NameText.Text = user.Name;
                 EmailText.Text = user.Email;
-                Initials.Text = Initialise(string.IsNullOrWhiteSpace(user.Name) ? user.Email : user.Name);
+                Initials.Text = InitialsOf(string.IsNullOrWhiteSpace(user.Name) ? user.Email : user.Name);
             }
             DeviceText.Text = $"This PC: {Environment.MachineName}";
 
@@ -85,7 +85,7 @@ public partial class SettingsWindow : Window
             try
             {
                 List<OrgSummary> orgs = await _app.Host.OrganisationsAsync();
-                OrgList.ItemsSource = orgs.Select(o => new { o.Name, Hand = o.LocalName, o.Kind }).ToList();
+                OrgList.ItemsSource = orgs.Select(o => new { o.Name, o.LocalName, o.Kind }).ToList();
 
                 long used = orgs.Sum(o => o.Usage?.PermanentBytes ?? 0);
                 long quota = orgs.Sum(o => o.Usage?.PermanentQuotaBytes ?? 0);
@@ -107,29 +107,29 @@ public partial class SettingsWindow : Window
         Initials.Text = "AM";
         OrgList.ItemsSource = new[]
         {
-            new { Name = "Personal", Hand = "Personal", Kind = "Personal" },
-            new { Name = "Harbour Studio", Hand = "Harbour Studio", Kind = "Business" },
+            new { Name = "Personal", LocalName = "Personal", Kind = "Personal" },
+            new { Name = "Harbour Studio", LocalName = "Harbour Studio", Kind = "Business" },
         };
 
         CloudText.Text = "428 GB";
         CloudMeter.Value = 41.8;
         CloudPlan.Text = "of 1 TB on your plan";
 
-        ShowLocal((LocalBytes: 1_288_490_188, KeptBytes: 312_000_000, Files: 1840));
+        ShowLocal((DownloadedBytes: 1_288_490_188, PinnedBytes: 312_000_000, Files: 1840));
     }
 
-    private void ShowLocal((long LocalBytes, long KeptBytes, int Files) local)
+    private void ShowLocal((long DownloadedBytes, long PinnedBytes, int Files) local)
     {
         long limit = _app.Host.Options.CacheLimitBytes;
 
-        LocalText.Text = Format.Bytes(local.LocalBytes);
-        LocalMeter.Value = limit > 0 ? Math.Min(100.0, local.LocalBytes * 100.0 / limit) : 0;
-        LocalDetail.Text = local.KeptBytes > 0
-            ? $"{Format.Bytes(local.KeptBytes)} kept on this device · {local.Files} files in Fennelor"
+        LocalText.Text = Format.Bytes(local.DownloadedBytes);
+        LocalMeter.Value = limit > 0 ? Math.Min(100.0, local.DownloadedBytes * 100.0 / limit) : 0;
+        LocalDetail.Text = local.PinnedBytes > 0
+            ? $"{Format.Bytes(local.PinnedBytes)} kept on this device · {local.Files} files in Fennelor"
             : $"{local.Files} files in Fennelor, downloaded as you open them";
     }
 
-    private static string Initialise(string name)
+    private static string InitialsOf(string name)
     {
         string[] parts = name.Split(new[] { ' ', '@', '.' }, StringSplitOptions.RemoveEmptyEntries);
         return string.Concat(parts.Take(2).Select(p => char.ToUpperInvariant(p[0])));
