@@ -24,22 +24,22 @@ public static class CoreServerApp
         var builder = WebApplication.CreateBuilder(args);
         builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = null);
         var seedPath = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
-        var s = earlier ?? new Core(JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedPath), JsonSerializerOptions.Web)!,
+        var core = earlier ?? new Core(JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedPath), JsonSerializerOptions.Web)!,
             int.Parse(builder.Configuration["token-lifetime"] ?? "3600"));
-        builder.Services.AddSingleton(s);
+        builder.Services.AddSingleton(core);
         var app = builder.Build();
 
         app.MapGet("/oauth/authorize", (HttpRequest r) =>
         {
             var q = r.Query;
             if (q["response_type"] != "code" || q["code_challenge_method"] != "S256" || string.IsNullOrEmpty(q["client_id"])
-                || string.IsNullOrEmpty(q["code_challenge"]) || !Uri.TryCreate(q["redirect_uri"], UriKind.Absolute, out var back)
-                || back.Scheme != "http" || back.Host != "127.0.0.1")
+                || string.IsNullOrEmpty(q["code_challenge"]) || !Uri.TryCreate(q["redirect_uri"], UriKind.Absolute, out var redirect)
+                || redirect.Scheme != "http" || redirect.Host != "127.0.0.1")
                 return Fail(400, "Bad authorization request.");
             var code = Secret();
-            s.Codes[code] = new(s.User.Id, q["client_id"]!, q["code_challenge"]!, q["redirect_uri"]!);
+            core.Codes[code] = new(core.User.Id, q["client_id"]!, q["code_challenge"]!, q["redirect_uri"]!);
             var state = Uri.EscapeDataString(q["state"].ToString());
-            return Results.Redirect($"{back.AbsoluteUri}{(back.Query.Length > 0 ? '&' : '?')}code={code}&state={state}");
+            return Results.Redirect($"{redirect.AbsoluteUri}{(redirect.Query.Length > 0 ? '&' : '?')}code={code}&state={state}");
         });
 
         app.MapPost("/oauth/token", async (HttpRequest r) =>
@@ -47,30 +47,30 @@ public static class CoreServerApp
             var form = r.HasFormContentType ? await r.ReadFormAsync() : FormCollection.Empty;
             string F(string key) => form[key].ToString();
             string? user = null;
-            if (F("grant_type") == "authorization_code" && s.Codes.TryRemove(F("code"), out var c)
+            if (F("grant_type") == "authorization_code" && core.Codes.TryRemove(F("code"), out var c)
                 && c.RedirectUri == F("redirect_uri") && c.ClientId == F("client_id")
                 && c.Challenge == Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(F("code_verifier")))))
                 user = c.User;
-            else if (F("grant_type") == "refresh_token" && s.Refresh.TryRemove(F("refresh_token"), out var u))
+            else if (F("grant_type") == "refresh_token" && core.Refresh.TryRemove(F("refresh_token"), out var u))
                 user = u;
             if (user is null) return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
             var refresh = Secret();
-            s.Refresh[refresh] = user;
+            core.Refresh[refresh] = user;
             return Results.Json(new
             {
-                access_token = s.Issue(user), token_type = "Bearer", refresh_token = refresh, expires_in = s.Lifetime,
+                access_token = core.Issue(user), token_type = "Bearer", refresh_token = refresh, expires_in = core.Lifetime,
             });
         });
 
         app.Use(async (ctx, next) =>
         {
             if (!ctx.Request.Path.StartsWithSegments("/api")) { await next(); return; }
-            var why = s.UserOf(ctx.Request.Headers.Authorization.ToString()) != s.User.Id ? "A valid access token is needed." : null;
+            var why = core.UserOf(ctx.Request.Headers.Authorization.ToString()) != core.User.Id ? "A valid access token is needed." : null;
             var code = why is null ? 403 : 401;
             if (why is null && ctx.Request.Headers["X-Device-Id"].ToString() is { Length: > 0 } d)
-                lock (s)
-                    why = s.Revoked.Contains(d) ? "This device was signed out of the account."
-                        : s.Devices.ContainsKey(d) ? null : "This device is not registered.";
+                lock (core)
+                    why = core.Revoked.Contains(d) ? "This device was signed out of the account."
+                        : core.Devices.ContainsKey(d) ? null : "This device is not registered.";
             if (why is null) await next();
             else await Fail(code, why).ExecuteAsync(ctx);
         });
@@ -80,42 +80,42 @@ public static class CoreServerApp
         {
             if (string.IsNullOrWhiteSpace(d.Name)) return Fail(400, "A device needs a name.");
             var n = d with { Id = Secret()[..12] };
-            lock (s) s.Devices[n.Id] = n;
+            lock (core) core.Devices[n.Id] = n;
             return Results.Ok(n);
         });
         api.MapDelete("/devices/{id}", (string id) =>
         {
-            lock (s) return s.Devices.Remove(id) && s.Revoked.Add(id) ? Results.NoContent() : Fail(404, "No such device.");
+            lock (core) return core.Devices.Remove(id) && core.Revoked.Add(id) ? Results.NoContent() : Fail(404, "No such device.");
         });
-        api.MapGet("/me", () => s.User);
-        api.MapGet("/organizations", () => s.Orgs.Values.Where(s.Mine).Select(o => new Organization(o.Info.Id, o.Info.Name, o.Info.Kind)));
+        api.MapGet("/me", () => core.User);
+        api.MapGet("/organizations", () => core.Orgs.Values.Where(core.Mine).Select(o => new Organization(o.Info.Id, o.Info.Name, o.Info.Kind)));
 
-        var org = api.MapGroup("/organizations/{org}");
-        org.MapGet("/usage", (string org) => s.With(org, o => Results.Ok(new StorageUsage(o.Used, o.Info.QuotaBytes))));
-        org.MapGet("/changes", (string org, string? cursor) => s.With(org, o =>
+        var orgApi = api.MapGroup("/organizations/{org}");
+        orgApi.MapGet("/usage", (string org) => core.With(org, o => Results.Ok(new StorageUsage(o.Used, o.Info.QuotaBytes))));
+        orgApi.MapGet("/changes", (string org, string? cursor) => core.With(org, o =>
         {
             long c = 0;
             if (!string.IsNullOrEmpty(cursor) && !long.TryParse(cursor, out c)) return Fail(400, "Bad cursor.");
             var changed = o.Items.Values.Where(n => n.Stamp > c).OrderBy(n => n.Stamp).ToList();
             return Results.Ok(new ChangeSet(changed.ConvertAll(n => n.View), (changed.Count > 0 ? changed[^1].Stamp : c).ToString()));
         }));
-        org.MapGet("/items/{id}/content", (string org, string id) => s.With(org, o =>
+        orgApi.MapGet("/items/{id}/content", (string org, string id) => core.With(org, o =>
             o.Find(id) is not { IsFolder: false } n ? Fail(404, "No such file.")
             : Results.Bytes(n.Content, "application/octet-stream", enableRangeProcessing: true)));
-        org.MapPost("/folders", (string org, Place p) => s.With(org, o =>
+        orgApi.MapPost("/folders", (string org, Place p) => core.With(org, o =>
             o.Check(p.ParentId, p.Name, null) ?? Results.Ok(o.Add(new Node { ParentId = p.ParentId, Name = p.Name, IsFolder = true }))));
-        org.MapPost("/files", async (string org, string? parentId, string name, HttpRequest r) =>
+        orgApi.MapPost("/files", async (string org, string? parentId, string name, HttpRequest r) =>
         {
             var bytes = await Body(r);
             var parent = string.IsNullOrEmpty(parentId) ? null : parentId;
-            return s.With(org, o => o.Check(parent, name, null)
+            return core.With(org, o => o.Check(parent, name, null)
                 ?? (o.Used + bytes.Length > o.Info.QuotaBytes ? Fail(507, "Over the organisation's quota.")
                     : Results.Ok(o.Add(new Node { ParentId = parent, Name = name, Content = bytes }))));
         });
-        org.MapPut("/items/{id}/content", async (string org, string id, long baseVersion, HttpRequest r) =>
+        orgApi.MapPut("/items/{id}/content", async (string org, string id, long baseVersion, HttpRequest r) =>
         {
             var bytes = await Body(r);
-            return s.With(org, o =>
+            return core.With(org, o =>
             {
                 if (o.Find(id) is not { IsFolder: false } n) return Fail(404, "No such file.");
                 if (n.Version != baseVersion) return Fail(409, $"The server has version {n.Version}, not {baseVersion}.");
@@ -125,14 +125,14 @@ public static class CoreServerApp
                 return Results.Ok(o.Touch(n, true));
             });
         });
-        org.MapPatch("/items/{id}", (string org, string id, Place p) => s.With(org, o =>
+        orgApi.MapPatch("/items/{id}", (string org, string id, Place p) => core.With(org, o =>
         {
             if (o.Find(id) is not { } n) return Fail(404, "No such item.");
             if (o.Check(p.ParentId, p.Name, id) is { } bad) return bad;
             (n.ParentId, n.Name) = (p.ParentId, p.Name);
             return Results.Ok(o.Touch(n, false));
         }));
-        org.MapDelete("/items/{id}", (string org, string id) => s.With(org, o =>
+        orgApi.MapDelete("/items/{id}", (string org, string id) => core.With(org, o =>
         {
             if (o.Find(id) is not { } n) return Fail(404, "No such item.");
             n.Deleted = true;
@@ -233,10 +233,10 @@ class Org(OrgSeed info)
         return Touch(n, true);
     }
 
-    public RemoteItem Touch(Node n, bool content)
+    public RemoteItem Touch(Node n, bool contentChanged)
     {
         n.Stamp = ++_seq;
-        if (content) n.ModifiedAt = DateTimeOffset.UtcNow;
+        if (contentChanged) n.ModifiedAt = DateTimeOffset.UtcNow;
         return n.View;
     }
 }

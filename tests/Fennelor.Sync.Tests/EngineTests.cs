@@ -11,7 +11,6 @@ using Fennelor.Sync.Auth;
 using Fennelor.Sync.Engine;
 using Fennelor.Sync.State;
 using Fennelor.Sync.WindowsHost;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 
 namespace Fennelor.Sync.Tests;

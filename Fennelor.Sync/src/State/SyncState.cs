@@ -63,15 +63,15 @@ public sealed class SyncState : IDisposable
         Execute("INSERT OR REPLACE INTO orgs (id, local_name, cursor) VALUES ($id, $name, $cursor)",
             ("$id", org.Id), ("$name", org.LocalName), ("$cursor", org.Cursor));
 
-    private const string ItemColumns = "SELECT org, id, parent_id, name, is_folder, size, version, modified_at, path, opened_at FROM items";
+    private const string SelectItems = "SELECT org, id, parent_id, name, is_folder, size, version, modified_at, path, opened_at FROM items";
 
     public Item? GetItem(string org, string id) =>
-        Query(ItemColumns + " WHERE org = $org AND id = $id", ReadItem, ("$org", org), ("$id", id)).FirstOrDefault();
+        Query(SelectItems + " WHERE org = $org AND id = $id", ReadItem, ("$org", org), ("$id", id)).FirstOrDefault();
 
     public Item? ItemAt(string relativePath) =>
-        Query(ItemColumns + " WHERE path = $path", ReadItem, ("$path", relativePath)).FirstOrDefault();
+        Query(SelectItems + " WHERE path = $path", ReadItem, ("$path", relativePath)).FirstOrDefault();
 
-    public List<Item> Items() => Query(ItemColumns, ReadItem);
+    public List<Item> Items() => Query(SelectItems, ReadItem);
 
     public void Put(Item item) =>
         Execute("""
