@@ -183,9 +183,7 @@ public sealed class CloudFilesTree : ILocalTree, IDisposable
                     {
                         throw new InvalidOperationException("This file is not managed by Fennelor.");
                     }
-                    var start = fetch.RequiredFileOffset;
-                    var length = fetch.RequiredLength;
-                    var transfer = new AlignedTransfer(start, length, fileSize, (offset, data, _) => {
+                    var transfer = new AlignedTransfer(fetch.RequiredFileOffset, fetch.RequiredLength, fileSize, (offset, data, _) => {
                         Transfer(connection, transferKey, requestKey, offset, data, NTStatus.STATUS_SUCCESS);
                         return ValueTask.CompletedTask;
                     });
@@ -196,7 +194,7 @@ public sealed class CloudFilesTree : ILocalTree, IDisposable
                             identity.Value.Id,
                             transfer.FetchOffset,
                             transfer.FetchLength,
-                            (offset, data, ct) => transfer.WriteAsync(offset, data, ct),
+                            transfer.WriteAsync,
                             cts.Token).ConfigureAwait(false);
                         transfer.Complete();
                     }
@@ -334,16 +332,16 @@ public sealed class CloudFilesTree : ILocalTree, IDisposable
         var attributes = (int)data.dwFileAttributes;
         var state = CfGetPlaceholderStateFromAttributeTag((FileFlagsAndAttributes)attributes, (uint)data.dwReserved0);
         var isPlaceholder = state.HasFlag(CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_PLACEHOLDER);
-        var dehydrated = (attributes & 0x10) != 0; // FILE_ATTRIBUTE_DIRECTORY
-        var localChange = dehydrated ||
+        var isFolder = (attributes & (int)FileFlagsAndAttributes.FILE_ATTRIBUTE_DIRECTORY) != 0;
+        var hydrated = isFolder ||
                           (!state.HasFlag(CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_PARTIAL) &&
                            (attributes & (FileAttributeRecallOnDataAccess | FileAttributeOffline)) == 0);
         return new LocalStatus(
             true,
-            dehydrated,
+            isFolder,
             isPlaceholder,
             isPlaceholder && state.HasFlag(CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_IN_SYNC),
-            localChange,
+            hydrated,
             (attributes & FileAttributePinned) != 0 ? PinState.Pinned :
             (attributes & FileAttributeUnpinned) != 0 ? PinState.Unpinned : PinState.Unspecified,
             (long)data.FileSize);

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using Windows.Storage;
 using Windows.Storage.Provider;
-using Windows.Storage.Streams;
 using Windows.Security.Cryptography;
 
 namespace Fennelor.Sync.Windows;
@@ -103,7 +102,7 @@ public static class SyncRootRegistrar
             && key.GetValue("IconResource") as string == iconPath;
     }
 
-    /// <summary>Unregister every Fennelor sync root of the current user on this machine (wipe path).</summary>
+    /// <summary>Unregister every Fennelor sync root of the current user on this machine (when uninstalling).</summary>
     public static void UnregisterAll()
     {
         // The trailing separator keeps roots of other user SIDs from matching.
